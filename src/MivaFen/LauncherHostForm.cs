@@ -13,7 +13,6 @@ namespace MivaFen
     internal sealed class LauncherHostForm : Form
     {
         private readonly string rootDir;
-        private readonly string launcherVersion;
         private readonly EventWaitHandle wakeEvent;
         private readonly RegisteredWaitHandle wakeWait;
         private readonly NotifyIcon trayIcon;
@@ -43,7 +42,6 @@ namespace MivaFen
         public LauncherHostForm(string rootDir, string wakeEventName, string launcherVersion)
         {
             this.rootDir = rootDir;
-            this.launcherVersion = launcherVersion;
             cfg = LauncherConfigStore.Load(rootDir);
 
             Text = "快乐101 启动器 v" + launcherVersion;
@@ -145,8 +143,6 @@ namespace MivaFen
             autoStopRelayBox.Text = "游戏退出后自动停止中继";
             closeToTrayBox.Text = "关闭窗口时最小化到托盘";
             autoLoginBox.Text = "自动登录";
-            foreach (CheckBox box in new[] { preferGpuBox, minimizeOnLaunchBox, autoStopRelayBox, closeToTrayBox, autoLoginBox })
-                box.AutoSize = true;
 
             AddRow(grid, "服务器地址", serverHostBox);
             AddRow(grid, "游戏端口", gamePortBox);
@@ -159,7 +155,10 @@ namespace MivaFen
             AddRow(grid, "官网地址", websiteUrlBox);
             AddRow(grid, "玩家名", playerNameBox);
             foreach (CheckBox box in new[] { preferGpuBox, minimizeOnLaunchBox, autoStopRelayBox, closeToTrayBox, autoLoginBox })
+            {
+                box.AutoSize = true;
                 AddRow(grid, "", box);
+            }
             var bar = new FlowLayoutPanel { AutoSize = true };
             AddButton(bar, "保存设置", delegate { SaveSettings(); });
             AddButton(bar, "还原", delegate { LoadSettingsIntoControls(); });
@@ -170,12 +169,12 @@ namespace MivaFen
         private void LoadSettingsIntoControls()
         {
             serverHostBox.Text = cfg.ServerHost;
-            gamePortBox.Value = Math.Max(1, Math.Min(65535, cfg.GamePort));
-            listPortBox.Value = Math.Max(1, Math.Min(65535, cfg.ListPort));
+            SetClamped(gamePortBox, cfg.GamePort);
+            SetClamped(listPortBox, cfg.ListPort);
             cdnBaseUrlBox.Text = cfg.CdnBaseUrl;
             gameInstallDirBox.Text = cfg.GameInstallDir;
-            speedLimitBox.Value = Math.Max(0, Math.Min(1000, cfg.DownloadSpeedLimitMBps));
-            concurrencyBox.Value = Math.Max(1, Math.Min(8, cfg.DownloadConcurrency));
+            SetClamped(speedLimitBox, cfg.DownloadSpeedLimitMBps);
+            SetClamped(concurrencyBox, cfg.DownloadConcurrency);
             monitorBox.SelectedIndex = displayOptions.FindIndex(delegate(DisplayOption o) { return o.index == cfg.MonitorIndex; });
             preferGpuBox.Checked = cfg.PreferHighPerformanceGpu;
             minimizeOnLaunchBox.Checked = cfg.MinimizeToTrayOnLaunch;
@@ -184,6 +183,11 @@ namespace MivaFen
             autoLoginBox.Checked = cfg.AutoLogin;
             websiteUrlBox.Text = cfg.WebsiteUrl;
             playerNameBox.Text = cfg.PlayerName;
+        }
+
+        private static void SetClamped(NumericUpDown box, int value)
+        {
+            box.Value = Math.Max(box.Minimum, Math.Min(box.Maximum, value));
         }
 
         /// <summary>校验并保存界面上的设置；未在界面上显示的字段保持加载时的值。</summary>
