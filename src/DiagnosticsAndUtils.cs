@@ -118,7 +118,7 @@ namespace MivaFen.Core
                     Path.Combine(captureDir, "lan_relay.log"),
                     Path.Combine(captureDir, "launcher_upgrade.log"),
                     Path.Combine(captureDir, "self_test.txt"),
-                    Path.Combine(launcherDataDir, "launcher_config.json"),
+                    Path.Combine(LauncherConfigStore.LauncherDataDir, "launcher_config.json"),
                     Path.Combine(root, "launcher.log"),
                     Path.Combine(root, "lan_client.json"),
                     Path.Combine(root, "lan_config.json"),
