@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using NUnit.Framework;
 
@@ -21,7 +22,27 @@ namespace MivaFen.Tests
         [OneTimeTearDown]
         public void Stop()
         {
+            if (server != null) { try { server.Kill(); } catch { } }
             try { Directory.Delete(Root, true); } catch { }
+        }
+
+        public const string Host = "127.0.0.2";
+        public const int ListPort = 18001, GamePort = 14010;
+        public static readonly string RepoDir = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "..", ".."));
+        private static Process server;
+
+        /// <summary>Starts stubs/server/server.py once, on test ports and a fresh data folder.</summary>
+        public static void StartServer()
+        {
+            if (server != null) return;
+            var info = new ProcessStartInfo("python3", string.Format("-u stubs/server/server.py --host {0} --list-port {1} --game-port {2} --data-dir \"{3}\"",
+                Host, ListPort, GamePort, Path.Combine(Root, "server")))
+            { WorkingDirectory = RepoDir, UseShellExecute = false, RedirectStandardOutput = true };
+            server = Process.Start(info);
+            string line;
+            while ((line = server.StandardOutput.ReadLine()) != null && !line.StartsWith("stand-in server ready")) { }
+            Assert.IsNotNull(line, "stand-in server did not start");
+            server.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
         }
 
         public static string NewDir(string name)
