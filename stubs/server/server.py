@@ -115,17 +115,20 @@ class AuthError(Exception):
         self.status, self.code, self.error = status, code, error
 
 
-def name_problem(name):
-    """Same rules as LauncherConfigStore.ValidateAccountName, plus a length cap."""
+def valid_name(body):
+    """The request's username, or AuthError 400: same rules as LauncherConfigStore.ValidateAccountName, plus a length cap."""
+    name = str(body.get("username", "")).strip()
     if not name:
-        return "请填写账号名。"
-    if name.lower() == "local" or name == "0":
-        return "“local”和“0”是旧版公共测试账号，不能注册。"
-    if len(name) > 32:
-        return "账号名最长 32 个字符。"
-    if any(c in '<>"\\/' or ord(c) < 32 or ord(c) == 127 for c in name):
-        return "账号名不能包含特殊符号 < > \" / \\ 或控制字符。"
-    return None
+        problem = "请填写账号名。"
+    elif name.lower() == "local" or name == "0":
+        problem = "“local”和“0”是旧版公共测试账号，不能注册。"
+    elif len(name) > 32:
+        problem = "账号名最长 32 个字符。"
+    elif any(c in '<>"\\/' or ord(c) < 32 or ord(c) == 127 for c in name):
+        problem = "账号名不能包含特殊符号 < > \" / \\ 或控制字符。"
+    else:
+        return name
+    raise AuthError(400, "invalid_username", problem)
 
 
 class Accounts:
@@ -200,10 +203,7 @@ class Accounts:
                 "invite_required": bool(s.get("invite_required", False))}
 
     def check(self, body, token):
-        name = str(body.get("username", "")).strip()
-        problem = name_problem(name)
-        if problem:
-            raise AuthError(400, "invalid_username", problem)
+        name = valid_name(body)
         acc = self.account(name)
         status = "available" if acc is None else ("legacy" if acc.get("legacy") else "registered")
         roles = [] if acc is None else acc.get("roles", [])
@@ -235,10 +235,7 @@ class Accounts:
         return self.session_body(name, token, "老玩家账号认领成功：" + name, claimed=True)
 
     def register(self, body, token):
-        name = str(body.get("username", "")).strip()
-        problem = name_problem(name)
-        if problem:
-            raise AuthError(400, "invalid_username", problem)
+        name = valid_name(body)
         acc = self.account(name)
         if acc is not None and acc.get("legacy"):
             if body.get("claim_legacy") is True:
