@@ -6,9 +6,6 @@ namespace MivaFen.Tests
 {
     public class AccountTests
     {
-        [OneTimeSetUp]
-        public void Start() { StartServer(); }
-
         [Test]
         public void RegisterSignInChangePasswordAndTicket()
         {

@@ -6,9 +6,6 @@ namespace MivaFen.Tests
 {
     public class InstallTests
     {
-        [OneTimeSetUp]
-        public void Start() { StartServer(); }
-
         /// <summary>
         /// The stand-in CDN's manifest passes FetchRemoteManifest's checks. Installing itself needs a
         /// Windows drive path (CheckDirectory) and kernel32 (SetThreadExecutionState), not had under Mono.

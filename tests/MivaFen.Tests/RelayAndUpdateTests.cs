@@ -11,9 +11,6 @@ namespace MivaFen.Tests
 {
     public class RelayAndUpdateTests
     {
-        [OneTimeSetUp]
-        public void Start() { StartServer(); }
-
         [Test]
         public void RelayCarriesTcpAndUdpToTheServerAndStops()
         {

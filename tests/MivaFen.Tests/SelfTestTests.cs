@@ -7,9 +7,6 @@ namespace MivaFen.Tests
 {
     public class SelfTestTests
     {
-        [OneTimeSetUp]
-        public void Start() { StartServer(); }
-
         /// <summary>Runs build/MivaFen.exe --self-test with its own settings folder; returns capture/self_test.txt.</summary>
         private static string RunSelfTest(int listPort, int gamePort, out int exitCode)
         {

@@ -5,7 +5,7 @@ using NUnit.Framework;
 
 namespace MivaFen.Tests
 {
-    /// <summary>Points the launcher's per-user data folder at a fresh temp folder for the whole run.</summary>
+    /// <summary>Points the launcher's per-user data folder at a fresh temp folder and starts the stand-in server, for the whole run.</summary>
     [SetUpFixture]
     public class TestEnvironment
     {
@@ -17,6 +17,7 @@ namespace MivaFen.Tests
             Root = Path.Combine(Path.GetTempPath(), "mivafen-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            StartServer();
         }
 
         [OneTimeTearDown]
@@ -31,10 +32,9 @@ namespace MivaFen.Tests
         public static readonly string RepoDir = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "..", ".."));
         private static Process server;
 
-        /// <summary>Starts stubs/server/server.py once, on test ports and a fresh data folder.</summary>
-        public static void StartServer()
+        /// <summary>Starts stubs/server/server.py on test ports and a fresh data folder.</summary>
+        private static void StartServer()
         {
-            if (server != null) return;
             var info = new ProcessStartInfo("python3", string.Format("-u stubs/server/server.py --host {0} --list-port {1} --game-port {2} --data-dir \"{3}\"",
                 Host, ListPort, GamePort, Path.Combine(Root, "server")))
             { WorkingDirectory = RepoDir, UseShellExecute = false, RedirectStandardOutput = true };
