@@ -13,8 +13,7 @@ namespace MivaFen.Tests
         [Test]
         public void ManifestFromTheCdnIsAccepted()
         {
-            string cdn = "http://" + Host + ":" + ListPort;
-            var manifest = GameInstaller.FetchRemoteManifest(cdn);
+            var manifest = GameInstaller.FetchRemoteManifest(Cdn);
             Assert.AreEqual(1, manifest.Parts.Count);
             StringAssert.StartsWith("build-", manifest.Version);
             Assert.IsFalse(GameInstaller.InspectLocalInstall(NewDir("game")).install_complete);

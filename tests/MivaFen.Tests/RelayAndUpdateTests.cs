@@ -44,13 +44,13 @@ namespace MivaFen.Tests
         {
             string exe = Path.Combine(NewDir("update"), "MivaFen.exe");
             File.WriteAllText(exe, "old");
-            var info = SelfUpdater.CheckForUpdate(Host, ListPort, exe, "http://" + Host + ":" + ListPort);
+            var info = SelfUpdater.CheckForUpdate(Host, ListPort, exe, Cdn);
             Assert.IsFalse(info.Available);
             Assert.AreEqual("", info.DownloadUrl);
 
             var forged = new LauncherUpdateInfo { Available = true, Version = "9.9.9-standin", File = "MivaFen-standin.exe", Size = 119,
                 Sha256 = new string('a', 64), Signature = Convert.ToBase64String(new byte[256]),
-                DownloadUrl = "http://" + Host + ":" + ListPort + "/launcher/MivaFen-standin.exe" };
+                DownloadUrl = Cdn + "/launcher/MivaFen-standin.exe" };
             Assert.Throws<InvalidOperationException>(() => SelfUpdater.DownloadAndRestart(forged, exe, Path.GetDirectoryName(exe), null, null));
             Assert.AreEqual("old", File.ReadAllText(exe));
         }

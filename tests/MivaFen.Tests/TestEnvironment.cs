@@ -29,6 +29,7 @@ namespace MivaFen.Tests
 
         public const string Host = "127.0.0.2";
         public const int ListPort = 18001, GamePort = 14010;
+        public static readonly string Cdn = "http://" + Host + ":" + ListPort;
         public static readonly string RepoDir = Path.GetFullPath(Path.Combine(TestContext.CurrentContext.TestDirectory, "..", ".."));
         private static Process server;
 
