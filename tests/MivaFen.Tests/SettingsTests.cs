@@ -33,5 +33,19 @@ namespace MivaFen.Tests
             Assert.AreEqual("alice", back.RecentAccounts[0]);
             Assert.IsTrue(File.Exists(Path.Combine(LauncherConfigStore.LauncherDataDir, "launcher_config.json")));
         }
+
+        [Test]
+        public void BadServerInputsAndAccountNamesAreRefused()
+        {
+            Assert.IsNull(LauncherConfigStore.ValidateServerInputs("127.0.0.2", 4010, 8001));
+            StringAssert.Contains("127.0.0.1", LauncherConfigStore.ValidateServerInputs(" localhost ", 4010, 8001));
+            StringAssert.Contains("端口", LauncherConfigStore.ValidateServerInputs("127.0.0.2", 4010, 4010));
+            StringAssert.Contains("端口", LauncherConfigStore.ValidateServerInputs("127.0.0.2", 0, 8001));
+
+            Assert.IsNull(LauncherConfigStore.ValidateAccountName(" demo "));
+            StringAssert.Contains("local", LauncherConfigStore.ValidateAccountName("LOCAL"));
+            StringAssert.Contains("特殊符号", LauncherConfigStore.ValidateAccountName("a/b"));
+            Assert.IsNotNull(LauncherConfigStore.ValidateAccountName("  "));
+        }
     }
 }
