@@ -412,13 +412,16 @@ class Handler(BaseHTTPRequestHandler):
         sys.stdout.write("%s %s\n" % (self.address_string(), fmt % args))
         sys.stdout.flush()
 
-    def send(self, status, body=b"", ctype="application/json; charset=utf-8", headers=(), head=False):
+    def start(self, status, ctype, length, headers):
         self.send_response(status)
         self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(body)))
+        self.send_header("Content-Length", str(length))
         for k, v in headers:
             self.send_header(k, v)
         self.end_headers()
+
+    def send(self, status, body=b"", ctype="application/json; charset=utf-8", headers=(), head=False):
+        self.start(status, ctype, len(body), headers)
         if not head:
             self.wfile.write(body)
 
@@ -483,12 +486,7 @@ class Handler(BaseHTTPRequestHandler):
             status = 206
             headers.append(("Content-Range", "bytes %d-%d/%d" % (start, end, size)))
         length = end - start + 1
-        self.send_response(status)
-        self.send_header("Content-Type", "application/octet-stream")
-        self.send_header("Content-Length", str(length))
-        for k, v in headers:
-            self.send_header(k, v)
-        self.end_headers()
+        self.start(status, "application/octet-stream", length, headers)
         if head:
             return
         with open(path, "rb") as f:
