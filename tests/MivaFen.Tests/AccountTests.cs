@@ -47,5 +47,21 @@ namespace MivaFen.Tests
             Assert.IsFalse(AuthClient.ClaimLegacy(Host, ListPort, "veteran", "claimed2").Ok);
             Assert.IsTrue(AuthClient.Login(Host, ListPort, "veteran", "claimed1").Ok);
         }
+
+        [Test]
+        public void VaultMovesSessionsOfThePreviousOfficialServer()
+        {
+            string previous = SecureSessionStore.MakeServerKey(LauncherConfigStore.PreviousOfficialHost, LauncherConfigStore.DefaultListPort);
+            string current = SecureSessionStore.MakeServerKey(LauncherConfigStore.DefaultHost, LauncherConfigStore.DefaultListPort);
+            var vault = new SessionVaultData { ActiveUsername = "old", ActiveServerKey = previous };
+            SecureSessionStore.Upsert(vault, new SavedAccountSession { Username = "old", ServerKey = previous, SessionToken = "t-old" }, false);
+            SecureSessionStore.Upsert(vault, new SavedAccountSession { Username = "both", ServerKey = previous, SessionToken = "t-stale" }, false);
+            SecureSessionStore.Upsert(vault, new SavedAccountSession { Username = "both", ServerKey = current, SessionToken = "t-new" }, false);
+
+            var back = SecureSessionStore.DeserializeVault(SecureSessionStore.SerializeVault(vault));
+            Assert.AreEqual(2, back.Accounts.Count);
+            Assert.AreEqual("t-old", SecureSessionStore.FindActive(back, current).SessionToken);
+            Assert.AreEqual("t-new", SecureSessionStore.Find(back, current, "both").SessionToken);
+        }
     }
 }

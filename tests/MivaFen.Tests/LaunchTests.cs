@@ -10,7 +10,7 @@ namespace MivaFen.Tests
 {
     public class LaunchTests
     {
-        private static string CopyGame()
+        internal static string CopyGame()
         {
             string game = NewDir("game");
             string source = Path.Combine(RepoDir, "build", "game");
