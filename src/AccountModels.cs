@@ -92,8 +92,8 @@ namespace MivaFen.Core
                     LastLoginAt = ReadText(row, "last_login_at"),
                 });
             }
-            var previous = MakeServerKey("203.0.113.20", 8001);
-            var current = MakeServerKey("203.0.113.10", 8001);
+            var previous = MakeServerKey(LauncherConfigStore.PreviousOfficialHost, LauncherConfigStore.DefaultListPort);
+            var current = MakeServerKey(LauncherConfigStore.DefaultHost, LauncherConfigStore.DefaultListPort);
             var currentUsers = new HashSet<string>(ForServer(vault, current).Select(account => account.Username));
             vault.Accounts.RemoveAll(account => account.ServerKey == previous && currentUsers.Contains(account.Username));
             foreach (SavedAccountSession account in ForServer(vault, previous)) account.ServerKey = current;

@@ -42,9 +42,7 @@ namespace MivaFen.Tests
         public void MainWindowOpensWithTheSavedSettings()
         {
             string root = NewDir("root"), game = LaunchTests.CopyGame();
-            var cfg = LauncherConfigStore.Load(root);
-            cfg.ServerHost = Host;
-            cfg.ListPort = ListPort;
+            var cfg = LaunchTests.Config();
             cfg.CdnBaseUrl = Cdn;
             cfg.GameInstallDir = game;
             cfg.CloseToTray = false;

@@ -23,7 +23,7 @@ namespace MivaFen.Tests
             return game;
         }
 
-        private static LauncherConfig Config()
+        internal static LauncherConfig Config()
         {
             var cfg = LauncherConfigStore.Load(NewDir("root"));
             cfg.ServerHost = Host;
