@@ -143,6 +143,7 @@ namespace MivaFen.Core
                         Dictionary<string, object> errDict = DeserializeDict(ser, text);
                         if (errDict != null) return errDict;
                     }
+                    return null;
                 }
                 networkError = "无法连接到认证服务器，请检查网络或服务器状态 (" + ex.Message + ")";
                 return null;

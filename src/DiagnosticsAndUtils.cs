@@ -93,7 +93,11 @@ namespace MivaFen.Core
             psi.CreateNoWindow = true;
             using (Process process = Process.Start(psi))
             {
-                process.WaitForExit(8000);
+                if (!process.WaitForExit(8000))
+                {
+                    try { process.Kill(); } catch { }
+                    throw new TimeoutException("创建桌面快捷方式超时。");
+                }
                 if (process.ExitCode != 0)
                 {
                     throw new InvalidOperationException("ExitCode=" + process.ExitCode);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -11,6 +12,7 @@ namespace MivaFen.Core
     internal static class EmbeddedRuntimeLoader
     {
         private static bool installed;
+        private static readonly Dictionary<string, Assembly> loaded = new Dictionary<string, Assembly>();
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern IntPtr LoadLibrary(string lpFileName);
@@ -27,6 +29,11 @@ namespace MivaFen.Core
             {
                 AssemblyName name = new AssemblyName(args.Name);
                 string resName = "EmbeddedDlls." + name.Name + ".dll";
+                Assembly cached;
+                lock (loaded)
+                {
+                    if (loaded.TryGetValue(resName, out cached)) return cached;
+                }
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resName))
                 {
                     if (stream == null)
@@ -41,7 +48,13 @@ namespace MivaFen.Core
                         if (n <= 0) break;
                         offset += n;
                     }
-                    return Assembly.Load(bytes);
+                    cached = Assembly.Load(bytes);
+                    lock (loaded)
+                    {
+                        // 同名程序集只加载一份，否则各份类型互不相等
+                        if (!loaded.ContainsKey(resName)) loaded[resName] = cached;
+                        return loaded[resName];
+                    }
                 }
             };
 

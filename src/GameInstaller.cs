@@ -309,7 +309,7 @@ namespace MivaFen.Core {
                     if (!Directory.Exists(candidate)) continue;
                     var normalized = NormalizeLocatedGameDir(candidate);
                     if (InspectLocalInstall(normalized).installed) return normalized;
-                } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (ArgumentException) { } catch (NotSupportedException) { }
+                } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (ArgumentException) { } catch (NotSupportedException) { } catch (InvalidDataException) { }
             }
             // Names are compared without regard to case. System, profile, recovery and tool
             // folders are never descended into.

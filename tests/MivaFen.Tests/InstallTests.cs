@@ -51,6 +51,20 @@ namespace MivaFen.Tests
             CollectionAssert.IsEmpty(state.completed_parts);
         }
 
+        /// <summary>A candidate whose client folder is a link is skipped, not an error that ends the search.</summary>
+        [Test]
+        public void AutoLocateSkipsAGameWhoseClientFolderIsALink()
+        {
+            string app = NewDir("locate");
+            using (var ln = System.Diagnostics.Process.Start("ln", "-s \"" + Path.Combine(LaunchTests.CopyGame(), "client") + "\" \"" + Path.Combine(app, "client") + "\""))
+            {
+                ln.WaitForExit();
+            }
+            string found = null;
+            Assert.DoesNotThrow(() => found = GameInstaller.TryAutoLocateExistingGame(app));
+            Assert.AreNotEqual(app, found);
+        }
+
         /// <summary>Calls the installer's private Download and returns the bytes it counted as fetched.</summary>
         private static long Download(string url, string path, long size, string hash)
         {

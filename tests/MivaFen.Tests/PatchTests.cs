@@ -8,7 +8,8 @@ namespace MivaFen.Tests
     {
         /// <summary>
         /// SyncPatches reads the stand-in's patch manifest through the CDN, falls back to the list
-        /// port when the CDN is down, and reports an unreachable server. Under Mono, Path.GetFullPath
+        /// port when an http CDN is down (a manifest from there is not used in place of an https CDN's),
+        /// and reports an unreachable server. Under Mono, Path.GetFullPath
         /// turns the '\' root prefix into '/', so every entry is refused and the counts stay 0.
         /// </summary>
         [Test]
@@ -22,6 +23,10 @@ namespace MivaFen.Tests
             var fallback = PatchSync.SyncPatches(NewDir("patch"), Host, ListPort, true, null, "http://" + Host + ":1");
             Assert.IsTrue(fallback.Reachable);
             StringAssert.StartsWith("校验修复完成（v1）", fallback.Message);
+
+            var notDowngraded = PatchSync.SyncPatches(NewDir("patch"), Host, ListPort, false, null, "https://" + Host + ":1");
+            Assert.IsTrue(notDowngraded.Reachable);
+            StringAssert.StartsWith("HTTPS 更新服务不可用", notDowngraded.Message);
 
             var down = PatchSync.SyncPatches(NewDir("patch"), Host, 1, false, null, "");
             Assert.IsFalse(down.Reachable);
