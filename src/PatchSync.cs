@@ -111,14 +111,14 @@ namespace MivaFen.Core {
 
             string manifestUrl = preferredBase + "/manifest.json";
             Dictionary<string, object> manifest;
-            bool fromPlainFallback = false;
+            bool downgradedFromHttps = false;
             try {
                 byte[] manifestBytes;
                 try {
                     manifestBytes = HttpGetBytes(manifestUrl, 4000);
                 }
                 catch (Exception) when (!string.Equals(preferredBase, patchBase, StringComparison.Ordinal)) {
-                    fromPlainFallback = preferredBase.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
+                    downgradedFromHttps = preferredBase.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
                     preferredBase = patchBase;
                     manifestUrl = preferredBase + "/manifest.json";
                     manifestBytes = HttpGetBytes(manifestUrl, 4000);
@@ -137,7 +137,7 @@ namespace MivaFen.Core {
             if (manifest != null && manifest.ContainsKey("version") && manifest["version"] != null && int.TryParse(manifest["version"].ToString(), out remoteVersion)) {
                 result.Version = remoteVersion;
             }
-            if (fromPlainFallback) {
+            if (downgradedFromHttps) {
                 result.Message = "HTTPS 更新服务不可用，明文 HTTP 回退的热更清单无法验证，跳过热更";
                 return result;
             }
