@@ -33,7 +33,7 @@ namespace MivaFen.Core
 
         private static string VaultPath()
         {
-            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelromexGamesLauncher");
+            string dir = LauncherConfigStore.LauncherDataDir;
             Directory.CreateDirectory(dir);
             return Path.Combine(dir, "sessions.dat");
         }

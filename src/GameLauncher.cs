@@ -259,9 +259,8 @@ namespace MivaFen.Core
             }
             else
             {
-                string lifeafterPath = Path.Combine(clientLaunchRoot, "lifeafter.exe");
                 ProcessStartInfo psi = new ProcessStartInfo();
-                psi.FileName = lifeafterPath;
+                psi.FileName = Path.Combine(clientLaunchRoot, "lifeafter.exe");
                 psi.WorkingDirectory = clientLaunchRoot;
                 // UseShellExecute must be false for EnvironmentVariables to apply; the child
                 // inherits the launcher's environment with the overrides below.
@@ -310,13 +309,13 @@ namespace MivaFen.Core
                     psi.EnvironmentVariables["MRZH_LAUNCH_TICKET"] = launchTicket.Trim();
                 }
 
-                Process p2 = Process.Start(psi);
+                Process clientProcess = Process.Start(psi);
                 // Process.Start returns null when no new process was started, and that is treated
                 // as a launch failure.
-                if (p2 == null) throw new InvalidOperationException("启动 lifeafter.exe 失败。");
-                clientPid = p2.Id;
+                if (clientProcess == null) throw new InvalidOperationException("启动 lifeafter.exe 失败。");
+                clientPid = clientProcess.Id;
                 relay.WriteLog("Client launched PID " + clientPid);
-                p2.Dispose();
+                clientProcess.Dispose();
             }
 
             // Both helpers start without being waited on, after the PID is known, and are skipped
@@ -819,10 +818,10 @@ namespace MivaFen.Core
 
         private static bool IsVirtualAdapter(string name, string vendor)
         {
-            string a = (name + " " + vendor).ToLowerInvariant();
+            string nameAndVendor = (name + " " + vendor).ToLowerInvariant();
             foreach (string k in VirtualAdapterKeywords)
             {
-                if (a.Contains(k)) return true;
+                if (nameAndVendor.Contains(k)) return true;
             }
             return false;
         }
@@ -990,12 +989,12 @@ namespace MivaFen.Core
             {
                 // Builds root plus client\lifeafter.exe as a full path. A root that makes
                 // GetFullPath throw is ignored by the empty catch.
-                string ep = Path.GetFullPath(Path.Combine(
+                string exePath = Path.GetFullPath(Path.Combine(
                     rootDir.Trim().TrimEnd('\\'), "client", "lifeafter.exe"));
-                if (!File.Exists(ep)) return;
+                if (!File.Exists(exePath)) return;
                 // Missing files and case-insensitive duplicates are skipped, so the list holds at
                 // most two distinct existing paths.
-                if (!ContainsIgnoreCase(list, ep)) list.Add(ep);
+                if (!ContainsIgnoreCase(list, exePath)) list.Add(exePath);
             }
             catch
             {
@@ -1024,15 +1023,15 @@ namespace MivaFen.Core
         public string CdnBaseUrl = "https://dl.gamehub.example";
         public int DownloadConcurrency = 4;
         public int DownloadSpeedLimitMBps = 0;
-        public string ServerHost = "203.0.113.10";
+        public string ServerHost = LauncherConfigStore.DefaultHost;
         public string PlayerName = "";
         public string Eid = "";
         /// <summary>
         /// These default ports equal the stock numbers RenderInitPy replaces, so defaults leave the
         /// ports in init.py unchanged.
         /// </summary>
-        public int GamePort = 4010;
-        public int ListPort = 8001;
+        public int GamePort = LauncherConfigStore.DefaultGamePort;
+        public int ListPort = LauncherConfigStore.DefaultListPort;
         public List<string> RecentAccounts = new List<string>();
         /// <summary>
         /// True writes GpuPreference=2 for the client exe; false removes any GpuPreference entry

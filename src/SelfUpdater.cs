@@ -525,8 +525,7 @@ namespace MivaFen.Core
             {
                 string exeDir = Path.GetDirectoryName(currentExePath);
                 string exeName = Path.GetFileName(currentExePath);
-                string[] olds = Directory.GetFiles(exeDir, exeName + ".old.*");
-                foreach (string p in olds)
+                foreach (string p in Directory.GetFiles(exeDir, exeName + ".old.*"))
                 {
                     try { File.Delete(p); } catch { }
                 }

@@ -114,11 +114,11 @@ namespace MivaFen
                     lines.Add($"FILE {rel} exists={exists}");
                     if (!exists) allOk = false;
                 }
-                int ls, gs;
-                bool ln = PatchSync.ProbeTcp(config.ServerHost, config.ListPort, 3500, out ls);
-                bool gn = PatchSync.ProbeTcp(config.ServerHost, config.GamePort, 3500, out gs);
-                lines.Add($"PROBE list({config.ListPort})={ln} ({ls}ms) game({config.GamePort})={gn} ({gs}ms)");
-                if (!ln || !gn) allOk = false;
+                int listLatencyMs, gameLatencyMs;
+                bool listOk = PatchSync.ProbeTcp(config.ServerHost, config.ListPort, 3500, out listLatencyMs);
+                bool gameOk = PatchSync.ProbeTcp(config.ServerHost, config.GamePort, 3500, out gameLatencyMs);
+                lines.Add($"PROBE list({config.ListPort})={listOk} ({listLatencyMs}ms) game({config.GamePort})={gameOk} ({gameLatencyMs}ms)");
+                if (!listOk || !gameOk) allOk = false;
                 var sync = PatchSync.SyncPatches(rootDir, config.ServerHost, config.ListPort, false, null);
                 lines.Add($"PATCH reachable={sync.Reachable} version={sync.Version} updated={sync.UpdatedCount} unchanged={sync.UnchangedCount} msg={sync.Message}");
                 if (!sync.Reachable) allOk = false;
