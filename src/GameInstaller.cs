@@ -33,10 +33,9 @@ namespace MivaFen.Core {
         /// path. No partially checked manifest is ever returned.
         /// </summary>
         public static GameManifest FetchRemoteManifest(string cdnBaseUrl, int timeoutMs = 8000) {
-            var ser = Serializer();
             // The manifest is fetched from base + "/client/manifest.json" through Url, then
             // decoded as UTF-8 JSON into a plain dictionary.
-            var root = ser.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(PatchSync.HttpGetBytes(Url(cdnBaseUrl, "manifest.json"), timeoutMs)));
+            var root = Serializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(PatchSync.HttpGetBytes(Url(cdnBaseUrl, "manifest.json"), timeoutMs)));
             // Number yields 0 for a missing or non-numeric key, so a manifest without
             // schema_version fails here as well.
             if (root == null || Number(root, "schema_version") != 1) throw new InvalidDataException("游戏清单版本无效。");
@@ -210,7 +209,7 @@ namespace MivaFen.Core {
                 for (int i = 0; i < rest.Length; i++) { char c = rest[i]; if (!char.IsLetterOrDigit(c) && c != ' ' && c != '_' && c != '-' && c != '.' && c != '\\' && c != '/') { info.error = "请避开 C:\\Program Files 等系统受保护目录，建议安装到 D:\\Ixdalin。"; return info; } }
                 // Runs before GetFullPath so that ".." or trailing dots cannot be normalized away
                 // into a different folder.
-                if (path.Substring(3).Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries).Any(c => c == "." || c == ".." || c.EndsWith(".") || c.EndsWith(" "))) { info.error = "请避开 C:\\Program Files 等系统受保护目录，建议安装到 D:\\Ixdalin。"; return info; }
+                if (rest.Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries).Any(c => c == "." || c == ".." || c.EndsWith(".") || c.EndsWith(" "))) { info.error = "请避开 C:\\Program Files 等系统受保护目录，建议安装到 D:\\Ixdalin。"; return info; }
                 // For example "D:/Games/" becomes "D:\Games".
                 info.path = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 var root = Path.GetPathRoot(info.path);
@@ -223,10 +222,10 @@ namespace MivaFen.Core {
                 var blocked = new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), Environment.GetFolderPath(Environment.SpecialFolder.Windows), Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Path.Combine(root, "Program Files"), Path.Combine(root, "Program Files (x86)"), Path.Combine(root, "Windows"), Path.Combine(root, "ProgramData") };
                 foreach (var b in blocked) {
                     if (string.IsNullOrWhiteSpace(b)) continue;
-                    var n = Path.GetFullPath(b).TrimEnd('\\', '/');
+                    var normalized = Path.GetFullPath(b).TrimEnd('\\', '/');
                     // The match is equality or a prefix that ends in a backslash, so "D:\Windows"
                     // is blocked but "D:\Windows2" is not.
-                    if (string.Equals(info.path, n, StringComparison.OrdinalIgnoreCase) || info.path.StartsWith(n + "\\", StringComparison.OrdinalIgnoreCase)) { info.error = "请避开 C:\\Program Files 等系统受保护目录，建议安装到 D:\\Ixdalin。"; return info; }
+                    if (string.Equals(info.path, normalized, StringComparison.OrdinalIgnoreCase) || info.path.StartsWith(normalized + "\\", StringComparison.OrdinalIgnoreCase)) { info.error = "请避开 C:\\Program Files 等系统受保护目录，建议安装到 D:\\Ixdalin。"; return info; }
                 }
                 // The target may not exist yet, so the search climbs to the nearest existing
                 // ancestor. An unknown drive ends with a null parent and a
@@ -503,7 +502,7 @@ namespace MivaFen.Core {
                     // not full, keeping its partial bytes. For size 100 (ranges of 25) and counts
                     // [25, 25, 10, 5], the sum is 60; the 5 bytes of range 3 are dropped because
                     // they do not join the prefix.
-                    if (partial != null) for (var i2 = 0; i2 < 4; i2++) { contiguous += partial.completed[i2]; if (partial.completed[i2] != RangeStart(size, i2 + 1) - RangeStart(size, i2)) break; }
+                    if (partial != null) for (var i = 0; i < 4; i++) { contiguous += partial.completed[i]; if (partial.completed[i] != RangeStart(size, i + 1) - RangeStart(size, i)) break; }
                     // Truncating to the prefix lets DownloadSingle append from its end. With no
                     // usable sidecar the prefix is 0 and the file is emptied.
                     if (File.Exists(path)) using (var stream = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.Read)) stream.SetLength(contiguous);
@@ -827,11 +826,11 @@ namespace MivaFen.Core {
             // and partial files are added below so the percentage resumes where it stopped.
             var tracker = new Tracker { Callback = onProgress, Parts = manifest.Parts.Count, Completed = manifest.Parts.Count - pending.Count, Total = manifest.Parts.Sum(p => p.Size) };
             tracker.Downloaded = manifest.Parts.Where(p => completed.Contains(p.Id)).Sum(p => p.Size);
-            foreach (var queued in pending) { if (queued.Segments.Count == 0) { var p = UnderRoot(downloadDir, queued.File + ".part"); tracker.Downloaded += DownloadedBytes(p, queued.Size, queued.Sha256); } else foreach (var segment in queued.Segments) { var p = UnderRoot(downloadDir, segment.File + ".part"); tracker.Downloaded += DownloadedBytes(p, segment.Size, segment.Sha256); } }
+            foreach (var queued in pending) { if (queued.Segments.Count == 0) tracker.Downloaded += DownloadedBytes(UnderRoot(downloadDir, queued.File + ".part"), queued.Size, queued.Sha256); else foreach (var segment in queued.Segments) tracker.Downloaded += DownloadedBytes(UnderRoot(downloadDir, segment.File + ".part"), segment.Size, segment.Sha256); }
             var limiter = new RateLimiter();
             // Every part's task is created at once; the semaphore lets at most the worker count
             // proceed past the wait.
-            using (var semaphore = new SemaphoreSlim(Math.Max(1, Math.Min(8, concurrency)))) {
+            using (var semaphore = new SemaphoreSlim(workers)) {
                 await Task.WhenAll(pending.Select(async part => {
                     await semaphore.WaitAsync(ct).ConfigureAwait(false);
                     try {
@@ -923,7 +922,7 @@ namespace MivaFen.Core {
             foreach (var rel in new[] { "client", "base_script", "tools/graphics", ".selromex_download" }) { var p = UnderRoot(check.path, rel); if (Directory.Exists(p)) Directory.Delete(p, true); }
             foreach (var rel in new[] { StateFile, ".mrzh_patch_files.json" }) { var p = UnderRoot(check.path, rel); if (File.Exists(p)) File.Delete(p); }
             // The UnderRoot call only checks that the script path is safe; its result is ignored.
-            foreach (var p in Directory.GetFiles(check.path, "*.ps1", SearchOption.TopDirectoryOnly)) { var rel = Path.GetFileName(p); UnderRoot(check.path, rel); File.Delete(p); }
+            foreach (var p in Directory.GetFiles(check.path, "*.ps1", SearchOption.TopDirectoryOnly)) { UnderRoot(check.path, Path.GetFileName(p)); File.Delete(p); }
         }
 
         /// <summary>
