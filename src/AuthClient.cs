@@ -127,8 +127,7 @@ namespace MivaFen.Core
                 using (HttpWebResponse resp = (HttpWebResponse)req.GetResponse())
                 {
                     statusCode = (int)resp.StatusCode;
-                    string text = ReadResponseString(resp);
-                    return DeserializeDict(ser, text);
+                    return DeserializeDict(ser, ReadResponseString(resp));
                 }
             }
             catch (WebException ex)
@@ -139,8 +138,7 @@ namespace MivaFen.Core
                     using (errResp)
                     {
                         statusCode = (int)errResp.StatusCode;
-                        string text = ReadResponseString(errResp);
-                        Dictionary<string, object> errDict = DeserializeDict(ser, text);
+                        Dictionary<string, object> errDict = DeserializeDict(ser, ReadResponseString(errResp));
                         if (errDict != null) return errDict;
                     }
                     return null;

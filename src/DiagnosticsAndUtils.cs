@@ -83,11 +83,11 @@ namespace MivaFen.Core
             {
                 rootDir = workingDirectory;
             }
-            string desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), DesktopShortcutName);
+            string shortcutPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), DesktopShortcutName);
             string script = string.Format(
                 "$ws = New-Object -ComObject WScript.Shell; $s = $ws.CreateShortcut('{0}'); " +
                 "$s.TargetPath = '{1}'; $s.WorkingDirectory = '{2}'; $s.IconLocation = '{1},0'; $s.Save()",
-                desktop.Replace("'", "''"), exePath.Replace("'", "''"), rootDir.Replace("'", "''"));
+                shortcutPath.Replace("'", "''"), exePath.Replace("'", "''"), rootDir.Replace("'", "''"));
             ProcessStartInfo psi = new ProcessStartInfo("powershell.exe", "-NoProfile -ExecutionPolicy Bypass -Command \"" + script.Replace("\"", "\\\"") + "\"");
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
@@ -124,7 +124,7 @@ namespace MivaFen.Core
                     Path.Combine(captureDir, "self_test.txt"),
                     Path.Combine(LauncherConfigStore.LauncherDataDir, "launcher_config.json"),
                     Path.Combine(root, "launcher.log"),
-                    Path.Combine(root, "lan_client.json"),
+                    LauncherConfigStore.ConfigPath(root),
                     Path.Combine(root, "lan_config.json"),
                 };
                 int copied = 0;

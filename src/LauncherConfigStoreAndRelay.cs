@@ -756,8 +756,8 @@ namespace MivaFen.Core
                 server.Connect(targetHost, remotePort);
                 client.NoDelay = true;
                 server.NoDelay = true;
-                NetworkStream fromClient = client.GetStream();
-                NetworkStream fromServer = server.GetStream();
+                NetworkStream clientStream = client.GetStream();
+                NetworkStream serverStream = server.GetStream();
 
                 pair = new RelayPair(client, server, remotePort, this);
                 bool shouldRun;
@@ -784,10 +784,10 @@ namespace MivaFen.Core
                 // Client-to-server runs on another pool thread, so each connection holds two pool
                 // threads until one side closes.
                 ThreadPool.QueueUserWorkItem(delegate {
-                    Pump(fromClient, fromServer, pair);
+                    Pump(clientStream, serverStream, pair);
                 });
                 // 业务线程做服务器→客户端方向
-                Pump(fromServer, fromClient, pair);
+                Pump(serverStream, clientStream, pair);
             }
             catch (Exception ex)
             {
@@ -894,7 +894,6 @@ namespace MivaFen.Core
         /// </summary>
         private UdpSession GetOrCreateUdpSession(IPEndPoint source)
         {
-            UdpSession captured;
             string key = (source.Address != null ? source.Address.ToString() : "") + ":" + source.Port;
             bool emitStats = false;
             UdpSession session;
@@ -909,10 +908,9 @@ namespace MivaFen.Core
                         backend.Connect(targetHost, gamePort);
                         session = new UdpSession { Key = key, Client = backend, Source = source, LastSeen = DateTime.UtcNow };
                         udpSessions[key] = session;
-                        captured = session;
                         if (!ThreadPool.QueueUserWorkItem(delegate(object state) {
                             UdpBackLoop((UdpSession)state);
-                        }, captured))
+                        }, session))
                             throw new InvalidOperationException("Could not queue UDP relay session.");
                         emitStats = true;
                     }

@@ -123,8 +123,7 @@ namespace MivaFen.Core {
                     manifestUrl = preferredBase + "/manifest.json";
                     manifestBytes = HttpGetBytes(manifestUrl, 4000);
                 }
-                JavaScriptSerializer serializer = new JavaScriptSerializer();
-                manifest = serializer.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(manifestBytes));
+                manifest = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(manifestBytes));
                 result.Reachable = true;
             }
             catch (Exception ex) {
@@ -172,13 +171,13 @@ namespace MivaFen.Core {
             int current = 0;
             foreach (object item in files) {
                 current++;
-                Dictionary<string, object> e = item as Dictionary<string, object>;
-                if (e == null) {
+                Dictionary<string, object> entry = item as Dictionary<string, object>;
+                if (entry == null) {
                     manifestTrusted = false;
                     continue;
                 }
-                string rel = e.ContainsKey("path") && e["path"] != null ? e["path"].ToString() : "";
-                string expectedSha = e.ContainsKey("sha256") && e["sha256"] != null ? e["sha256"].ToString().Trim().ToLowerInvariant() : "";
+                string rel = entry.ContainsKey("path") && entry["path"] != null ? entry["path"].ToString() : "";
+                string expectedSha = entry.ContainsKey("sha256") && entry["sha256"] != null ? entry["sha256"].ToString().Trim().ToLowerInvariant() : "";
                 string localPath = ResolvePatchPath(rootPrefix, rel);
                 if (localPath == null || expectedSha.Length != 64 || !remoteRelPaths.Add(rel)) {
                     manifestTrusted = false;

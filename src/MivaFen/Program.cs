@@ -107,8 +107,8 @@ namespace MivaFen
                 var config = LauncherConfigStore.Load(rootDir);
                 lines.Add("VERSION=" + LauncherVersion);
                 lines.Add($"CONFIG host={config.ServerHost} game_port={config.GamePort} list_port={config.ListPort}");
-                string[] must = new[] { "start_backup.ps1", "lan_relay.ps1", "window_position.ps1", @"client\lifeafter.exe" };
-                foreach (var rel in must)
+                string[] requiredFiles = new[] { "start_backup.ps1", "lan_relay.ps1", "window_position.ps1", @"client\lifeafter.exe" };
+                foreach (var rel in requiredFiles)
                 {
                     bool exists = File.Exists(Path.Combine(rootDir, rel));
                     lines.Add($"FILE {rel} exists={exists}");
